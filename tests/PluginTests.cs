@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Example;
 using FacilityMeltdown;
@@ -243,10 +241,7 @@ namespace PizzaProbability.Tests
 		public void AShortMessageFromTheHostIsRefused(byte[] message, string error)
 		{
 			StartOfRound round = Load("[Global]\nMeltdownChance = 0\n");
-			TcpListener free = new(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
+			int port = SyncTests.FreePort();
 			NetworkManager host = new();
 			host.StartHost(port);
 			host.CustomMessagingManager.RegisterNamedMessageHandler("PizzaProbability_OnRequestConfigSync", (client, _) =>

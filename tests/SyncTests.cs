@@ -19,13 +19,20 @@ namespace PizzaProbability.Tests
 			return Process.Start(start);
 		}
 
-		[Fact]
-		public void ClientPlaysWithTheHostsSettingsUntilItLeaves()
+		/// <summary> A port on the loopback address that nothing listens on. </summary>
+		internal static int FreePort()
 		{
 			TcpListener free = new(IPAddress.Loopback, 0);
 			free.Start();
-			string port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
+			return port;
+		}
+
+		[Fact]
+		public void ClientPlaysWithTheHostsSettingsUntilItLeaves()
+		{
+			string port = FreePort().ToString();
 
 			using Process host = Start(100, "85 Rend", "1234", "host", port);
 			using Process client = Start(0, "85 Rend", "1234", "client", port);
