@@ -14,11 +14,16 @@ namespace BepInEx
 {
 	/// <summary> Names a plugin. </summary>
 	[AttributeUsage(AttributeTargets.Class)]
-	public class BepInPlugin(string GUID, string Name, string Version) : Attribute
+	public class BepInPlugin : Attribute
 	{
-		public string GUID { get; } = GUID;
-		public string Name { get; } = Name;
-		public string Version { get; } = Version;
+		public string GUID { get; }
+		public string Name { get; }
+
+		public BepInPlugin(string GUID, string Name, string Version)
+		{
+			this.GUID = GUID;
+			this.Name = Name;
+		}
 	}
 
 	/// <summary> The base of every plugin: a logger named after it and its config file under the game folder. </summary>
