@@ -238,7 +238,8 @@ namespace PizzaProbability.Tests
 		[Theory]
 		[InlineData(new byte[] { 1, 2 }, "Recieved the wrong order. (Config failed to sync with host.)")]
 		[InlineData(new byte[] { 100, 0, 0, 0, 1, 2, 3 }, "Recieved a cold pizza. (Config failed to sync with host.)")]
-		public void AShortMessageFromTheHostIsRefused(byte[] message, string error)
+		[InlineData(new byte[] { 4, 0, 0, 0, 60, 120, 47, 62 }, "Why is there cereal on my pizza? (Error deserializing instance.)")]
+		public void AShortOrUnreadableMessageFromTheHostIsRefused(byte[] message, string error)
 		{
 			StartOfRound round = Load("[Global]\nMeltdownChance = 0\n");
 			int port = SyncTests.FreePort();

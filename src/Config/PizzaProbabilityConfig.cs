@@ -52,11 +52,13 @@ namespace PizzaProbability.Config
         /// Synchronizes the Instance with an updated config object from a client.
         /// </summary>
         /// <param name="data"> An encoded binary array representating T. </param>
-        protected static void SyncInstance(byte[] data)
+        /// <returns> Whether the deserialization succeeded. </returns>
+        protected static bool SyncInstance(byte[] data)
         {
-            // On a failed deserialize Instance becomes null, and later Instance reads would then
-            // throw.
-            Instance = DeserializeFromBytes(data);
+            // On a failed deserialize Instance keeps the config it had.
+            T instance = DeserializeFromBytes(data);
+            Instance = instance ?? Instance;
+            return instance != null;
         }
 
         /// <summary>
@@ -560,7 +562,10 @@ namespace PizzaProbability.Config
 			byte[] array = new byte[val];
 			reader.ReadBytesSafe(ref array, val);
 
-			SyncInstance(array);
+			if (!SyncInstance(array))
+			{
+				return;
+			}
 			PizzaProbabilityMod.Logger.LogInfo("The pizza is here! (Config received from host.)");
 
 			// Resets to the host's global settings; moon settings are picked again at the next
