@@ -89,7 +89,7 @@ namespace PizzaProbability.Config
 			catch (Exception e)
 			{
 				PizzaProbabilityMod.Logger.LogError($"Is cereal a pizza topping? (Error serializing instance.)\n{e}");
-				// A null return reaches OnRequestSync, where array.Length would throw outside its
+				// A null return reaches OnRequestSync, where data.Length would throw outside its
 				// try block.
 				return null;
 			}
@@ -512,7 +512,7 @@ namespace PizzaProbability.Config
 		}
 
 		/// <summary> Host reply to client message, syncs client with host's current config. </summary>
-		private static void OnRequestSync(ulong clientId, FastBufferReader f)
+		private static void OnRequestSync(ulong clientId, FastBufferReader reader)
 		{
 			if (!IsHost)
 			{
@@ -520,16 +520,16 @@ namespace PizzaProbability.Config
 			}
 			PizzaProbabilityMod.Logger.LogInfo($"Recieved an order from customer #{clientId}. (Config requested by client.)");
 
-			byte[] array = SerializeToBytes(Instance);
+			byte[] data = SerializeToBytes(Instance);
 			// Length-prefixed payload, so the client can check that the whole body arrived before
 			// reading it.
-			int value = array.Length;
+			int length = data.Length;
 
-			using FastBufferWriter writer = new(value + IntSize, Allocator.Temp);
+			using FastBufferWriter writer = new(length + IntSize, Allocator.Temp);
 			try
 			{
-				writer.WriteValueSafe(in value);
-				writer.WriteBytesSafe(array);
+				writer.WriteValueSafe(in length);
+				writer.WriteBytesSafe(data);
 
 				// Fragmented delivery lets configs larger than one packet arrive whole and in
 				// order.
@@ -543,7 +543,7 @@ namespace PizzaProbability.Config
 		}
 
 		/// <summary> Client message from host, syncs client's config with host's config. </summary>
-		private static void OnReceiveSync(ulong f, FastBufferReader reader)
+		private static void OnReceiveSync(ulong clientId, FastBufferReader reader)
 		{
 			// Each TryBeginRead checks that the bytes are present before the matching read, so a
 			// short message is rejected instead of throwing.
@@ -552,17 +552,17 @@ namespace PizzaProbability.Config
                 PizzaProbabilityMod.Logger.LogError("Recieved the wrong order. (Config failed to sync with host.)");
                 return;
 			}
-			reader.ReadValueSafe(out int val);
-			if (!reader.TryBeginRead(val))
+			reader.ReadValueSafe(out int length);
+			if (!reader.TryBeginRead(length))
 			{
                 PizzaProbabilityMod.Logger.LogError("Recieved a cold pizza. (Config failed to sync with host.)");
                 return;
 			}
 
-			byte[] array = new byte[val];
-			reader.ReadBytesSafe(ref array, val);
+			byte[] data = new byte[length];
+			reader.ReadBytesSafe(ref data, length);
 
-			if (!SyncInstance(array))
+			if (!SyncInstance(data))
 			{
 				return;
 			}
