@@ -23,6 +23,8 @@ namespace Unity.Netcode
 	/// <summary> The session: the host is client 0, clients get 1, 2, ... in the order they join. </summary>
 	public class NetworkManager
 	{
+		/// <summary> The host's client id. </summary>
+		public const ulong ServerClientId = 0;
 		/// <summary> The last manager made. </summary>
 		public static NetworkManager Singleton { get; private set; }
 		public bool IsHost { get; private set; }
@@ -45,7 +47,7 @@ namespace Unity.Netcode
 		public void StartHost(int port = 0)
 		{
 			IsHost = IsClient = true;
-			ConnectedClientsIds.Add(0);
+			ConnectedClientsIds.Add(ServerClientId);
 			if (port != 0)
 			{
 				listener = new TcpListener(IPAddress.Loopback, port);
@@ -62,7 +64,7 @@ namespace Unity.Netcode
 				{
 					TcpClient host = new();
 					host.Connect(IPAddress.Loopback, port);
-					peers[0] = host;
+					peers[ServerClientId] = host;
 					IsClient = true;
 					return true;
 				}

@@ -506,9 +506,8 @@ namespace PizzaProbability.Config
             PizzaProbabilityMod.Logger.LogInfo("Ordering a pizza... (Config requested from host.)");
 
 			using FastBufferWriter stream = new(IntSize, Allocator.Temp);
-			// Client id 0 is the server in Netcode. The body is empty; the message only starts a
-			// reply.
-			MessageManager.SendNamedMessage("PizzaProbability_OnRequestConfigSync", 0ul, stream);
+			// The body is empty; the message only starts a reply.
+			MessageManager.SendNamedMessage("PizzaProbability_OnRequestConfigSync", NetworkManager.ServerClientId, stream);
 		}
 
 		/// <summary> Host reply to client message, syncs client with host's current config. </summary>
