@@ -94,7 +94,6 @@ namespace PizzaProbability.Config
 				return null;
 			}
 		}
-#pragma warning restore IDE0060
 
 		/// <summary>
 		/// Restores a saved config.

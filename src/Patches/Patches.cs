@@ -14,7 +14,6 @@ namespace PizzaProbability.Patches
 		/// Ensures meltdown logic begins before apparatus detection logic.
 		/// </summary>
 		/// <returns> A boolean indicating whether or not to continue execution. </returns>
-#pragma warning disable IDE0060
 		[HarmonyPrefix]
 		[HarmonyPatch("CheckApparatusTaken")]
 		private static bool CheckApparatusPatch()
