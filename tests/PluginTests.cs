@@ -43,7 +43,7 @@ namespace PizzaProbability.Tests
 		private static string[] PatchedBy(string owner) => Harmony.GetAllPatchedMethods()
 			.Where(m => Harmony.GetPatchInfo(m).Owners.Contains(owner)).Select(m => m.Name).Order().ToArray();
 
-		#region Jobs
+		#region Through the start
 
 		[Fact]
 		public void LoadPutsItsPrefixInPlaceOfFacilityMeltdownsAndLogsTheForecast()
@@ -125,7 +125,7 @@ namespace PizzaProbability.Tests
 			}
 		}
 
-		#endregion Jobs
+		#endregion Through the start
 
 		#region Load
 
