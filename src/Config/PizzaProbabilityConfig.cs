@@ -49,7 +49,7 @@ namespace PizzaProbability.Config
         }
 
         /// <summary>
-        /// Synchronizes the Instance with an updated config object from a client.
+        /// Synchronizes the Instance with an updated config object from the host.
         /// </summary>
         /// <param name="data"> An encoded binary array representating T. </param>
         /// <returns> Whether the deserialization succeeded. </returns>
